@@ -17,7 +17,7 @@ namespace AutoUpdate
         public event DownloadUpdateCompletedEventHandler DownloadUpdateCompleted;
         public event DownloadProgressChangedEventHandler DownloadProgress;
 
-        private const string UpdateUrl = "https://download.example/";
+        private static string UpdateUrl => Environment.GetEnvironmentVariable("AUTOUPDATE_URL") ?? "https://download.example/";
 
         private readonly WebClient _webClient;
         private Queue<UpdateFileType> _queu;
@@ -57,13 +57,13 @@ namespace AutoUpdate
                 _oldTournamentVersion = new Version();
                 _newTournamentVersion = new Version();
 
-                var newXmlFilePath = _startupPath + "\\autoupdate.xml";
+                var newXmlFilePath = Path.Combine(_startupPath, "autoupdate.xml");
                 _downloadedFiles.Add(newXmlFilePath);
                 newXmlFilePath += "New";
                 _webClient.DownloadFile(UpdateUrl + "autoupdate.xml", newXmlFilePath);
                 _newTournamentVersion = ReadXml(newXmlFilePath, _newFiles);
 
-                var oldXmlFilePath = _startupPath + "\\autoupdate.xml";
+                var oldXmlFilePath = Path.Combine(_startupPath, "autoupdate.xml");
                 if (File.Exists(oldXmlFilePath))
                 {
                     _oldTournamentVersion = ReadXml(oldXmlFilePath, _oldFiles);
@@ -82,16 +82,16 @@ namespace AutoUpdate
         {
             if (dir != "")
             {
-                var localDir = _startupPath + "\\" + dir;
+                var localDir = Path.Combine(_startupPath, dir);
                 if (!Directory.Exists(localDir))
                 {
                     Directory.CreateDirectory(localDir);
                 }
-                _curFileName = localDir + "\\" + fileName;
+                _curFileName = Path.Combine(localDir, fileName);
             }
             else
             {
-                _curFileName = _startupPath + "\\" + fileName;
+                _curFileName = Path.Combine(_startupPath, fileName);
             }
             Uri downloadUri;
             if (string.IsNullOrEmpty(uri))
@@ -190,7 +190,7 @@ namespace AutoUpdate
             }
             else
             {
-                TextWriter tw = new StreamWriter(_startupPath + "\\FilesToDelete");
+                TextWriter tw = new StreamWriter(Path.Combine(_startupPath, "FilesToDelete"));
 
                 foreach (string fileName in _downloadedFiles)
                 {
