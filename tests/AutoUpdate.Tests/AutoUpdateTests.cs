@@ -55,6 +55,7 @@ namespace AutoUpdate.Tests
         [Fact]
         public void UpdateDownloadsTheQueuedFilesAndSwapsThemIn()
         {
+            // a.txt is large enough to arrive in several DownloadProgress steps.
             var manifest = Manifest("2.0.0.0", Entry("a.txt", "2.0.0.0", 500000) + Entry("b.txt", "1.0.0.0", 3, "Data") + Entry("c.txt", "1.0.0.0", 4, "", _url + "elsewhere/c.txt"));
             Serve("autoupdate.xml", manifest);
             Serve("a.txt", new string('a', 500000));
