@@ -20,5 +20,10 @@ if (!autoUpdate.CheckForUpdate())
 Console.WriteLine($"Bytes to download: {autoUpdate.BytesToDowload}");
 autoUpdate.Update();
 completed.Wait();
+if (autoUpdate.Init() && autoUpdate.CheckForUpdate())
+{
+    Console.WriteLine("The update could not be downloaded.");
+    return 1;
+}
 Console.WriteLine("The update is installed.");
 return 0;

@@ -182,6 +182,11 @@ namespace AutoUpdate
         {
             _oldBytesReceived = 0;
             _downloadedFiles.Add(_curFileName);
+            if (e.Error != null || e.Cancelled)
+            {
+                _queu.Clear();
+                _downloadedFiles.Clear();
+            }
             
             if (_queu.Count > 0)
             {
@@ -201,7 +206,7 @@ namespace AutoUpdate
                         if (fileInfo.Exists)
                         {
                             tw.WriteLine(fileInfo.FullName + "Old");
-                            fileInfo.MoveTo(fileName + "Old");
+                            fileInfo.MoveTo(fileName + "Old", true);
                         }
                         newFileInfo.MoveTo(fileName);
                     }

@@ -63,6 +63,7 @@ namespace AutoUpdate.Tests
             Serve(Path.Combine("elsewhere", "c.txt"), "cccc");
             File.WriteAllText(Path.Combine(_startupPath, "a.txt"), "old");
             File.WriteAllText(Path.Combine(_startupPath, "autoupdate.xml"), Manifest("1.0.0.0", Entry("a.txt", "1.0.0.0", 3)));
+            File.WriteAllText(Path.Combine(_startupPath, "autoupdate.xmlOld"), "left by an earlier update");
 
             var autoUpdate = new AutoUpdate(_startupPath);
             var progress = (0, 0L, 0L);
@@ -82,6 +83,18 @@ namespace AutoUpdate.Tests
             Assert.Equal(manifest, Installed("autoupdate.xml"));
             Assert.Equal(new[] { Path.Combine(_startupPath, "autoupdate.xmlOld"), Path.Combine(_startupPath, "a.txtOld") },
                          File.ReadAllLines(Path.Combine(_startupPath, "FilesToDelete")));
+
+            // A file that fails to download leaves the installed files and manifest as they were.
+            Serve("autoupdate.xml", Manifest("3.0.0.0", Entry("a.txt", "3.0.0.0", 3) + Entry("missing.txt", "1.0.0.0", 1)));
+            Serve("a.txt", "new");
+            completed.Reset();
+            Assert.True(autoUpdate.Init());
+            Assert.True(autoUpdate.CheckForUpdate());
+            autoUpdate.Update();
+
+            Assert.True(completed.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(500000, Installed("a.txt").Length);
+            Assert.Equal(manifest, Installed("autoupdate.xml"));
         }
 
         public void Dispose()
