@@ -238,7 +238,7 @@ namespace AutoUpdate
             {
                 foreach (UpdateFileType newFileInfo in _newFiles)
                 {
-                    var isDoneUpdate = true;
+                    var needsUpdate = true;
                     foreach (UpdateFileType oldFileType in _oldFiles)
                     {
                         if (newFileInfo.FileName == oldFileType.FileName)
@@ -250,11 +250,11 @@ namespace AutoUpdate
                             }
 
                             //not update
-                            isDoneUpdate = false;
+                            needsUpdate = false;
                         }
                     }
 
-                    if (!isDoneUpdate)
+                    if (!needsUpdate)
                         continue;
 
                     _queu.Enqueue(newFileInfo);
