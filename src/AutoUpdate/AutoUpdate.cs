@@ -239,11 +239,11 @@ namespace AutoUpdate
                 foreach (UpdateFileType newFileInfo in _newFiles)
                 {
                     var needsUpdate = true;
-                    foreach (UpdateFileType oldFileType in _oldFiles)
+                    foreach (UpdateFileType oldFileInfo in _oldFiles)
                     {
-                        if (newFileInfo.FileName == oldFileType.FileName)
+                        if (newFileInfo.FileName == oldFileInfo.FileName)
                         {
-                            if (newFileInfo.FileVersion.CompareTo(oldFileType.FileVersion) > 0)
+                            if (newFileInfo.FileVersion.CompareTo(oldFileInfo.FileVersion) > 0)
                             {
                                 //update
                                 break;
